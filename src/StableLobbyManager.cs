@@ -147,7 +147,7 @@ internal static class StableLobbyManager
     private const string InspectIconName = "LobbyReworkInspectIcon";
     private const string InspectTooltipName = "LobbyReworkInspectTooltip";
     private const string InspectTooltipTextName = "LobbyReworkInspectTooltipText";
-    private const string SteamProfileButtonName = "LobbyReworkSteamProfile";
+    internal const string SteamProfileButtonName = "LobbyReworkSteamProfile";
 
     private const float DefaultBackgroundQueryInterval = 0.125f;
     private const float DefaultInvalidRemoveDelay = 30f;
