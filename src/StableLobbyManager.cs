@@ -2558,8 +2558,8 @@ internal static class StableLobbyManager
 
     /// <summary>
     /// Updates rows that already exist, then appends a row for each returned lobby that has none.
-    /// Lobbies that are both removed and invalid are not appended. The blank text is then set from
-    /// how many rows are actually active.
+    /// Lobbies that are both removed and invalid are not appended. Without a local filter, the blank
+    /// text is then set from how many rows are actually active.
     /// </summary>
     private static void ApplySnapshotToUi(SteamLobbyManager manager, Lobby[] snapshot)
     {
@@ -2594,7 +2594,8 @@ internal static class StableLobbyManager
             }
         }
 
-        if (manager.serverListBlankText != null)
+        // While a local filter is active, ApplyLocalNameSearch owns the blank text and its delay.
+        if (manager.serverListBlankText != null && !HasActiveLocalFilter(manager))
         {
             int visibleCount = 0;
             foreach (KeyValuePair<ulong, LobbySlot> pair in existing)

@@ -50,13 +50,15 @@ internal sealed class TestHost : IDisposable
     }
 
     /// <summary>
-    /// Loads the plug-in, then the menu; opening the browser runs the game's LoadServerList.
+    /// Loads the plug-in, then the menu; opening the browser runs the game's LoadServerList. Probes never
+    /// run while the user hosts, so tests that are not about probes pretend to host and run fast.
     /// </summary>
-    public TestHost Start(bool openBrowser = true)
+    public TestHost Start(bool openBrowser = true, bool probes = true)
     {
         PluginObject = new GameObject("BepInEx_Manager");
         PluginObject.AddComponent<Plugin>();
         Menu = MenuScene.Load();
+        Menu.NetworkManager.isHostingGame = !probes;
         if (openBrowser)
         {
             Menu.OpenLobbyBrowser();
@@ -64,6 +66,11 @@ internal sealed class TestHost : IDisposable
 
         Run(0.1f);
         return this;
+    }
+
+    public void Type(string text)
+    {
+        Manager.serverTagInputField.text = text;
     }
 
     public void Run(float seconds, float frame = 0.05f) => EngineLoop.Run(seconds, frame);

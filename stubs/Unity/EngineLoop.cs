@@ -8,7 +8,7 @@ namespace UnityEngine;
 
 public static class EngineLoop
 {
-    private static readonly MainThreadContext Context = new MainThreadContext();
+    private static MainThreadContext context = new MainThreadContext();
 
     /// <summary>
     /// Advances Time.unscaledTime, calls Update on every live MonoBehaviour that is enabled and active
@@ -16,7 +16,7 @@ public static class EngineLoop
     /// </summary>
     public static void Step(float seconds)
     {
-        SynchronizationContext.SetSynchronizationContext(Context);
+        SynchronizationContext.SetSynchronizationContext(context);
         Time.unscaledTime += seconds;
         foreach (Object obj in Object.Live.ToArray())
         {
@@ -27,7 +27,7 @@ public static class EngineLoop
             }
         }
 
-        Context.RunPending();
+        context.RunPending();
     }
 
     /// <summary>
@@ -48,8 +48,8 @@ public static class EngineLoop
     }
 
     /// <summary>
-    /// Destroys every live object and drops pending continuations; time keeps running forward, as it
-    /// does in a game.
+    /// Destroys every live object and abandons the continuations of the old frames, as a quit does; time
+    /// keeps running forward.
     /// </summary>
     public static void Reset()
     {
@@ -66,7 +66,7 @@ public static class EngineLoop
             Object.Destroy(obj);
         }
 
-        Context.Clear();
+        context = new MainThreadContext();
     }
 
     private sealed class MainThreadContext : SynchronizationContext
@@ -107,12 +107,5 @@ public static class EngineLoop
             }
         }
 
-        public void Clear()
-        {
-            lock (pending)
-            {
-                pending.Clear();
-            }
-        }
     }
 }
