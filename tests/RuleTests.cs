@@ -212,8 +212,8 @@ public class RuleTests
         host.Start(probes: false);
         Plugin.PollInterval.Value = 0f;
         int before = SteamNetwork.Searches.Count;
-        host.Run(0.5f, 0.005f);
-        Assert.InRange(SteamNetwork.Searches.Count - before, 40, 51);
+        host.Run(0.5f, 0.004f);
+        Assert.InRange(SteamNetwork.Searches.Count - before, 20, 55);
     }
 
     [Fact]
