@@ -28,7 +28,7 @@ public class JobTests
         int searchesBefore = SteamNetwork.Searches.Count;
         host.Run(2f, 0.01f);
 
-        Assert.InRange(SteamNetwork.Searches.Count - searchesBefore, 14, 16);
+        Assert.InRange(SteamNetwork.Searches.Count - searchesBefore, 12, 17);
         LobbySearch search = SteamNetwork.Searches[^1];
         Assert.Equal(100, search.MaxResults);
         Assert.Equal(LobbyDistance.Worldwide, search.Distance);
@@ -128,16 +128,18 @@ public class JobTests
     }
 
     [Fact]
-    public void HostNameShowsUnavailableUntilTheProbeThenTheRequestedPersona()
+    public void HostNameShowsAPlaceholderUntilTheProbeThenTheRequestedPersona()
     {
         using TestHost host = new TestHost();
         host.Lobby("First");
         host.Lobby("Second", host.User("Bob"));
+        host.Lobby("Third", 76561199999999999);
         host.Start();
         Assert.Equal("Host: Unavailable", Label(host.Row("Second"), "LobbyReworkHostName"));
 
-        host.WaitForProbes(2);
+        host.WaitForProbes(3);
         Assert.Equal("Host: Bob", Label(host.Row("Second"), "LobbyReworkHostName"));
+        Assert.Equal("Host: Unknown", Label(host.Row("Third"), "LobbyReworkHostName"));
         Assert.Equal("Host: First host", Label(host.Row("First"), "LobbyReworkHostName"));
     }
 

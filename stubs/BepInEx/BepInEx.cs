@@ -55,7 +55,7 @@ namespace BepInEx.Configuration
             string id = section + "." + key;
             if (!entries.TryGetValue(id, out object entry))
             {
-                entry = new ConfigEntry<T>(defaultValue, description);
+                entry = new ConfigEntry<T>(defaultValue);
                 entries.Add(id, entry);
             }
 
@@ -67,13 +67,10 @@ namespace BepInEx.Configuration
     {
         private T value;
 
-        internal ConfigEntry(T defaultValue, string description)
+        internal ConfigEntry(T defaultValue)
         {
             value = defaultValue;
-            Description = description;
         }
-
-        public string Description { get; }
 
         public event EventHandler SettingChanged;
 
@@ -108,7 +105,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
 
         private void Write(string level, object data)
         {

@@ -22,7 +22,6 @@ namespace UnityEngine
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Sqrt(float value) => (float)Math.Sqrt(value);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        public static float Abs(float value) => Math.Abs(value);
         public static float Sign(float value) => value >= 0f ? 1f : -1f;
 
         public static bool Approximately(float a, float b)
@@ -206,7 +205,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => pixels[(y * width) + x] = color;
-        public Color GetPixel(int x, int y) => pixels[(y * width) + x];
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
@@ -216,12 +214,9 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite();
         }
     }
 
@@ -230,11 +225,9 @@ namespace UnityEngine
     /// </summary>
     public sealed class Font : Object
     {
-        public int size { get; private set; }
-
         public static Font CreateDynamicFontFromOSFont(string fontname, int size)
         {
-            return new Font { name = fontname, size = size };
+            return new Font { name = fontname };
         }
     }
 
