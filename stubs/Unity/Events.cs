@@ -127,13 +127,3 @@ namespace UnityEngine.EventSystems
         }
     }
 }
-
-namespace Unity.Netcode
-{
-    /// <summary>
-    /// Stand-in for Netcode for GameObjects' NetworkBehaviour: a plain MonoBehaviour.
-    /// </summary>
-    public class NetworkBehaviour : UnityEngine.MonoBehaviour
-    {
-    }
-}
