@@ -102,15 +102,21 @@ public class RuleTests
     }
 
     [Fact]
-    public void FollowUpProbeThirtySecondsLaterKeepsTheProbeConfirmedHost()
+    public void FollowUpProbeThirtySecondsLaterKeepsTheProbeConfirmedHostAndNamesMembers()
     {
         using TestHost host = new TestHost();
         ulong first = host.User("First", Relationship.Friend);
         ulong lobby = host.Lobby("Handover", first);
         SteamNetwork.JoinLobby(host.User("Second", Relationship.Friend), lobby);
+        ulong rita = host.User("Rita");
+        SteamNetwork.JoinLobby(rita, lobby);
         host.Start();
         host.WaitForProbes(1);
         Assert.Equal("Host: First", Label(host.Row("Handover"), "LobbyReworkHostName"));
+        GameObject icon = host.Row("Handover").Find("LobbyReworkInspectIcon").gameObject;
+        PointerInput.Enter(icon);
+        Assert.Contains("> Steam " + rita, Tooltip(host.Row("Handover")));
+        PointerInput.Exit(icon);
 
         SteamNetwork.LeaveLobby(first, lobby);
         host.Run(27f);
@@ -118,6 +124,8 @@ public class RuleTests
         host.Run(3.5f);
         host.WaitForProbes(2);
         Assert.Equal("Host: First", Label(host.Row("Handover"), "LobbyReworkHostName"));
+        PointerInput.Enter(icon);
+        Assert.Contains("> Rita", Tooltip(host.Row("Handover")));
     }
 
     [Fact]

@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Steamworks.Data;
 
 namespace Steamworks;
@@ -14,6 +15,7 @@ public static class SteamNetwork
     private static readonly Dictionary<ulong, UserRecord> users = new Dictionary<ulong, UserRecord>();
     private static readonly List<UserRecord> userOrder = new List<UserRecord>();
     private static readonly HashSet<ulong> requestedPersonas = new HashSet<ulong>();
+    private static readonly HashSet<ulong> lobbyPersonas = new HashSet<ulong>();
     private static readonly Dictionary<ulong, Dictionary<string, string>> richPresence = new Dictionary<ulong, Dictionary<string, string>>();
     private static readonly List<LobbyRecord> lobbies = new List<LobbyRecord>();
     private static readonly List<ulong> overlayRequests = new List<ulong>();
@@ -45,6 +47,7 @@ public static class SteamNetwork
         users.Clear();
         userOrder.Clear();
         requestedPersonas.Clear();
+        lobbyPersonas.Clear();
         richPresence.Clear();
         lobbies.Clear();
         overlayRequests.Clear();
@@ -104,8 +107,13 @@ public static class SteamNetwork
         }
 
         lobby.Members.Add(userId);
-        if (userId != LocalUserId && lobby.Members.Contains(LocalUserId))
+        if (userId == LocalUserId)
         {
+            RevealPersonasLater(lobby.Members.ToArray());
+        }
+        else if (lobby.Members.Contains(LocalUserId))
+        {
+            RevealPersonasLater(new[] { userId });
             SteamMatchmaking.RaiseLobbyMemberJoined(new Lobby(lobbyId), new Friend(userId));
         }
     }
@@ -208,7 +216,8 @@ public static class SteamNetwork
         return id == LocalUserId
             || user.Relationship == Relationship.Friend
             || user.Relationship == Relationship.IgnoredFriend
-            || requestedPersonas.Contains(id);
+            || requestedPersonas.Contains(id)
+            || lobbyPersonas.Contains(id);
     }
 
     internal static bool MarkPersonaRequested(ulong id)
@@ -254,6 +263,16 @@ public static class SteamNetwork
     internal static void RecordSearch(LobbySearch search)
     {
         searches.Add(search);
+    }
+
+    /// <summary>
+    /// Steam sends the local user the personas of the members of a lobby it is in a moment after the
+    /// enter or join, not with it: they become known on the next main-thread continuations.
+    /// </summary>
+    private static void RevealPersonasLater(ulong[] ids)
+    {
+        SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
+        context.Post(_ => lobbyPersonas.UnionWith(ids), null);
     }
 
     private static LobbyRecord RequireLobby(ulong lobbyId)
