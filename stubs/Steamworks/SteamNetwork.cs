@@ -14,8 +14,8 @@ public static class SteamNetwork
 
     private static readonly Dictionary<ulong, UserRecord> users = new Dictionary<ulong, UserRecord>();
     private static readonly List<UserRecord> userOrder = new List<UserRecord>();
-    private static readonly HashSet<ulong> requestedPersonas = new HashSet<ulong>();
-    private static readonly HashSet<ulong> lobbyPersonas = new HashSet<ulong>();
+    /// <summary>Personas Steam has sent the local user: requested ones and those of its lobbies' members.</summary>
+    private static readonly HashSet<ulong> sentPersonas = new HashSet<ulong>();
     private static readonly Dictionary<ulong, Dictionary<string, string>> richPresence = new Dictionary<ulong, Dictionary<string, string>>();
     private static readonly List<LobbyRecord> lobbies = new List<LobbyRecord>();
     private static readonly List<ulong> overlayRequests = new List<ulong>();
@@ -46,8 +46,7 @@ public static class SteamNetwork
     {
         users.Clear();
         userOrder.Clear();
-        requestedPersonas.Clear();
-        lobbyPersonas.Clear();
+        sentPersonas.Clear();
         richPresence.Clear();
         lobbies.Clear();
         overlayRequests.Clear();
@@ -216,8 +215,7 @@ public static class SteamNetwork
         return id == LocalUserId
             || user.Relationship == Relationship.Friend
             || user.Relationship == Relationship.IgnoredFriend
-            || requestedPersonas.Contains(id)
-            || lobbyPersonas.Contains(id);
+            || sentPersonas.Contains(id);
     }
 
     internal static bool MarkPersonaRequested(ulong id)
@@ -227,7 +225,7 @@ public static class SteamNetwork
             return false;
         }
 
-        requestedPersonas.Add(id);
+        sentPersonas.Add(id);
         return true;
     }
 
@@ -272,7 +270,7 @@ public static class SteamNetwork
     private static void RevealPersonasLater(ulong[] ids)
     {
         SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
-        context.Post(_ => lobbyPersonas.UnionWith(ids), null);
+        context.Post(_ => sentPersonas.UnionWith(ids), null);
     }
 
     private static LobbyRecord RequireLobby(ulong lobbyId)
