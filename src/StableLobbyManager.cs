@@ -1653,7 +1653,8 @@ internal static class StableLobbyManager
     /// <summary>
     /// Returns rich text for the tooltip. There are three placeholder cases: no state, members not
     /// yet known, and a probe that found no real members. Otherwise the host is listed first and
-    /// tagged.
+    /// tagged. A zero-width space after each opening angle bracket keeps markup in a member's name
+    /// from being parsed.
     /// </summary>
     internal static string GetLobbyInspectText(ulong lobbyId)
     {
@@ -1701,7 +1702,7 @@ internal static class StableLobbyManager
             var member = sortedMembers[i];
             string displayName = string.IsNullOrWhiteSpace(member.Value)
                 ? $"Steam {member.Key}"
-                : member.Value;
+                : member.Value.Replace("<", "<\u200B");
 
             builder.AppendLine();
             builder.Append("<color=#");
@@ -3611,7 +3612,7 @@ internal static class StableLobbyManager
             listPanel, "With detected mods");
 
         // Fall back to the loaded label and walk up to its immediate ListPanel child.
-        if (modsRoot == null)
+        if (modsRoot == null && listPanel != null)
         {
             Component label = FindCompatibilityLabelGlobal("With detected mods");
             if (label != null)

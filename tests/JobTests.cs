@@ -322,13 +322,26 @@ public class JobTests
     [Fact]
     public void CompatibilityTogglesAreRemovedWithTheirSettingsForcedOn()
     {
-        using TestHost host = new TestHost();
-        host.Start(probes: false);
-        Transform panel = host.Manager.serverTagInputField.transform.parent;
-        Assert.Null(panel.Find("ToggleChallengeSort"));
-        Assert.Null(panel.Find("ToggleMods"));
-        Assert.True(host.Manager.sortWithChallengeMoons);
-        Assert.True(host.Manager.censorDetectedModLobbies);
+        using (TestHost host = new TestHost())
+        {
+            host.Start(probes: false);
+            Transform panel = host.Manager.serverTagInputField.transform.parent;
+            Assert.Null(panel.Find("ToggleChallengeSort"));
+            Assert.Null(panel.Find("ToggleMods"));
+            Assert.True(host.Manager.sortWithChallengeMoons);
+            Assert.True(host.Manager.censorDetectedModLobbies);
+        }
+
+        // With no list panel to be found, the mods label's walk must not take the menu's root instead.
+        using TestHost other = new TestHost();
+        other.Start(openBrowser: false, probes: false);
+        Transform otherPanel = other.Manager.serverTagInputField.transform.parent;
+        otherPanel.name = "Panel";
+        UnityEngine.Object.Destroy(otherPanel.Find("ToggleChallengeSort").gameObject);
+        other.Menu.OpenLobbyBrowser();
+        other.Run(1f);
+        Assert.True(other.Manager != null);
+        Assert.True(otherPanel.Find("ToggleMods") != null);
     }
 
     [Fact]
