@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using HarmonyLib;
-using LobbyRework;
 using Steamworks;
 using Steamworks.Data;
 using TMPro;
@@ -2635,7 +2634,7 @@ internal static class StableLobbyManager
         ulong lobbyId = slot.thisLobby.Id.Value;
         if (lobbyId == 0)
         {
-            lobbyId = (ulong)slot.lobbyId;
+            lobbyId = slot.lobbyId;
         }
 
         return lobbyId;
