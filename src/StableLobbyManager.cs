@@ -2573,7 +2573,6 @@ internal static class StableLobbyManager
             }
         }
 
-        bool canAppend = true;
         for (int i = 0; i < snapshot.Length; i++)
         {
             Lobby lobby = snapshot[i];
@@ -2583,7 +2582,7 @@ internal static class StableLobbyManager
                 continue;
             }
 
-            if (canAppend && States.TryGetValue(lobbyId, out LobbyState state) &&
+            if (States.TryGetValue(lobbyId, out LobbyState state) &&
                 (!state.Removed || !state.Invalid))
             {
                 LobbySlot slot = CreateSlot(manager, state, existing);
