@@ -3409,9 +3409,9 @@ internal static class StableLobbyManager
                 {
                     field.SetValue(manager, true);
                 }
-                else if (typeof(UnityEngine.UI.Toggle).IsAssignableFrom(field.FieldType))
+                else if (typeof(Toggle).IsAssignableFrom(field.FieldType))
                 {
-                    UnityEngine.UI.Toggle toggle = field.GetValue(manager) as UnityEngine.UI.Toggle;
+                    Toggle toggle = field.GetValue(manager) as Toggle;
                     if (toggle != null)
                     {
                         toggle.isOn = true;
@@ -3447,9 +3447,9 @@ internal static class StableLobbyManager
                 {
                     prop.SetValue(manager, true, null);
                 }
-                else if (typeof(UnityEngine.UI.Toggle).IsAssignableFrom(prop.PropertyType))
+                else if (typeof(Toggle).IsAssignableFrom(prop.PropertyType))
                 {
-                    UnityEngine.UI.Toggle toggle = prop.GetValue(manager, null) as UnityEngine.UI.Toggle;
+                    Toggle toggle = prop.GetValue(manager, null) as Toggle;
                     if (toggle != null)
                     {
                         toggle.isOn = true;
